@@ -425,7 +425,7 @@ namespace Keyence.AR.Communication
                 settings.BaudRate = (SrBaudRate)this.BaudRate;
                 settings.DataBit = (SrDataBit)this.DataBit;
                 settings.Parity = (SrParity)this.Parity;
-                settings.StopBit = this.StopBit;
+                settings.StopBit = (SrStopBit)this.StopBit;
                 // In auto mode the configured settings are tried first and then the fixed search.
                 // The working set is written back to the properties, so the next Open tries it
                 // first.
@@ -441,7 +441,7 @@ namespace Keyence.AR.Communication
                     this.BaudRate = (SerialBaudRate)settings.BaudRate;
                     this.DataBit = (SerialDataBit)settings.DataBit;
                     this.Parity = (SerialParity)settings.Parity;
-                    this.StopBit = settings.StopBit;
+                    this.StopBit = (SerialStopBit)settings.StopBit;
                 }
                 LogAccessor.Log.Verbose("<RS-232C> Start AI-COM communication");
                 CommunicationResult result;

@@ -144,16 +144,23 @@ namespace Keyence.AR.Communication
         /// </summary>
         public CommunicationResult Open()
         {
-            lock (_errorLock)
+            try
             {
-                _error = null;
-            }
-            // The endpoint is rebuilt on every call, so address and port changes made after
-            // construction take effect. LocalPort is never set by a constructor and stays 0 unless
-            // assigned.
-            _udpCommunication.LocalEndPoint = new IPEndPoint(LocalIPAddress, LocalPort);
+                lock (_errorLock)
+                {
+                    _error = null;
+                }
+                // The endpoint is rebuilt on every call, so address and port changes made after
+                // construction take effect. LocalPort is never set by a constructor and stays 0 unless
+                // assigned.
+                _udpCommunication.LocalEndPoint = new IPEndPoint(LocalIPAddress, LocalPort);
 
-            return _udpCommunication.Open();
+                return _udpCommunication.Open();
+            }
+            finally
+            {
+                ReportError();
+            }
         }
 
         /// <summary>
