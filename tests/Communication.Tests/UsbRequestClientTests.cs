@@ -94,7 +94,7 @@ namespace Keyence.AR.Communication.Tests
                     new Thread(() => Serve(pipe)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
             {
             }
         }
@@ -109,7 +109,7 @@ namespace Keyence.AR.Communication.Tests
                     Interlocked.Increment(ref _dataPipes);
                 }
             }
-            catch (SocketException)
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
             {
             }
         }
@@ -119,7 +119,7 @@ namespace Keyence.AR.Communication.Tests
             StringBuilder line = new StringBuilder();
             byte[] buffer = new byte[256];
             int read;
-            while ((read = pipe.Receive(buffer)) > 0)
+            while ((read = Receive(pipe, buffer)) > 0)
             {
                 foreach (char c in Encoding.ASCII.GetString(buffer, 0, read))
                 {
@@ -141,6 +141,18 @@ namespace Keyence.AR.Communication.Tests
                 }
             }
             pipe.Close();
+        }
+
+        private static int Receive(Socket pipe, byte[] buffer)
+        {
+            try
+            {
+                return pipe.Receive(buffer);
+            }
+            catch (SocketException)
+            {
+                return 0;
+            }
         }
     }
 
