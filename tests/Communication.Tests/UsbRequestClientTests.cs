@@ -94,7 +94,7 @@ namespace Keyence.AR.Communication.Tests
                     new Thread(() => Serve(pipe)) { IsBackground = true }.Start();
                 }
             }
-            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
             {
             }
         }
@@ -109,7 +109,7 @@ namespace Keyence.AR.Communication.Tests
                     Interlocked.Increment(ref _dataPipes);
                 }
             }
-            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
             {
             }
         }
