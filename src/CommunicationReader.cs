@@ -130,37 +130,10 @@ namespace Keyence.AR.Communication
         /// </summary>
         public CommunicationResult ReadStream(Stream stream, out byte[] data)
         {
-            data = null;
-            if (stream == null)
-            {
-                return CommunicationResult.Closed;
-            }
-            byte[] chunk = new byte[READ_SIZE];
-            try
-            {
-                while (!ReadBuffer(out data))
-                {
-                    int read = stream.Read(chunk, 0, chunk.Length);
-                    if (read == 0)
-                    {
-                        return CommunicationResult.Closed;
-                    }
-                    RegisterBuffer(chunk, read);
-                }
-                return CommunicationResult.Success;
-            }
-            catch (IOException e)
-            {
-                return ReadFailure(e);
-            }
-            catch (TimeoutException)
-            {
-                return CommunicationResult.Timeout;
-            }
-            catch (ObjectDisposedException)
-            {
-                return CommunicationResult.Closed;
-            }
+            byte[] frame = null;
+            CommunicationResult result = Fill(stream, () => ReadBuffer(out frame) ? 0 : READ_SIZE);
+            data = frame;
+            return result;
         }
 
         /// <summary>
@@ -168,47 +141,22 @@ namespace Keyence.AR.Communication
         /// </summary>
         public CommunicationResult ReadStream(Stream stream, out byte[] data, int expectedSize)
         {
-            data = null;
-            if (stream == null)
+            byte[] block = null;
+            CommunicationResult result = Fill(stream, () =>
             {
-                return CommunicationResult.Closed;
-            }
-            byte[] chunk = new byte[READ_SIZE];
-            try
-            {
-                while (true)
+                lock (_lock)
                 {
-                    int missing;
-                    lock (_lock)
+                    int missing = expectedSize - _buffer.Count;
+                    if (missing <= 0)
                     {
-                        missing = expectedSize - _buffer.Count;
-                        if (missing <= 0)
-                        {
-                            data = _buffer.GetRange(0, expectedSize).ToArray();
-                            _buffer.RemoveRange(0, expectedSize);
-                            return CommunicationResult.Success;
-                        }
+                        block = _buffer.GetRange(0, expectedSize).ToArray();
+                        _buffer.RemoveRange(0, expectedSize);
                     }
-                    int read = stream.Read(chunk, 0, Math.Min(chunk.Length, missing));
-                    if (read == 0)
-                    {
-                        return CommunicationResult.Closed;
-                    }
-                    RegisterBuffer(chunk, read);
+                    return missing;
                 }
-            }
-            catch (IOException e)
-            {
-                return ReadFailure(e);
-            }
-            catch (TimeoutException)
-            {
-                return CommunicationResult.Timeout;
-            }
-            catch (ObjectDisposedException)
-            {
-                return CommunicationResult.Closed;
-            }
+            });
+            data = block;
+            return result;
         }
 
         /// <summary>
@@ -241,14 +189,45 @@ namespace Keyence.AR.Communication
             }
         }
 
-        private static CommunicationResult ReadFailure(IOException e)
+        /// <summary>
+        /// Registers what the stream gives until missing() is 0 or less; missing tells how many
+        /// more bytes are wanted. A timed out read gives Timeout, or the code of the socket error
+        /// inside it.
+        /// </summary>
+        private CommunicationResult Fill(Stream stream, Func<int> missing)
         {
-            SocketException socketException = e.InnerException as SocketException;
-            if (socketException != null)
+            if (stream == null)
             {
-                return new CommunicationResult((int)socketException.SocketErrorCode);
+                return CommunicationResult.Closed;
             }
-            return CommunicationResult.Timeout;
+            byte[] chunk = new byte[READ_SIZE];
+            try
+            {
+                int wanted;
+                while ((wanted = missing()) > 0)
+                {
+                    int read = stream.Read(chunk, 0, Math.Min(chunk.Length, wanted));
+                    if (read == 0)
+                    {
+                        return CommunicationResult.Closed;
+                    }
+                    RegisterBuffer(chunk, read);
+                }
+                return CommunicationResult.Success;
+            }
+            catch (IOException e)
+            {
+                SocketException socketException = e.InnerException as SocketException;
+                return socketException != null ? new CommunicationResult((int)socketException.SocketErrorCode) : CommunicationResult.Timeout;
+            }
+            catch (TimeoutException)
+            {
+                return CommunicationResult.Timeout;
+            }
+            catch (ObjectDisposedException)
+            {
+                return CommunicationResult.Closed;
+            }
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ namespace Keyence.AR.Communication.Tests
     /// <summary>
     /// A pty pair made by Debian's socat. The client opens Device; this class plays the
     /// controller on the other end: it answers each handshake command ESC X CR with "OK,X," and
-    /// the test's commands through Answer.
+    /// the test's commands through RequestClientJobs.Answer.
     /// </summary>
     public sealed class SerialDevice : IDisposable
     {
@@ -43,11 +43,6 @@ namespace Keyence.AR.Communication.Tests
         /// When set, handshake commands get no answer.
         /// </summary>
         public bool Mute { get; set; }
-
-        /// <summary>
-        /// The reply to a command that is not a handshake command (its text without CR), or null.
-        /// </summary>
-        public Func<string, string> Answer { get; set; }
 
         public string[] Commands
         {
@@ -106,7 +101,7 @@ namespace Keyence.AR.Communication.Tests
                 {
                     _commands.Add(command);
                 }
-                string reply = command.StartsWith('\x1B') ? (Mute ? null : "OK," + command.Substring(1) + ",\r") : Answer?.Invoke(command);
+                string reply = command.StartsWith('\x1B') ? (Mute ? null : "OK," + command.Substring(1) + ",\r") : RequestClientJobs.Answer(command);
                 if (reply != null)
                 {
                     _peer.Write(reply);
@@ -123,7 +118,6 @@ namespace Keyence.AR.Communication.Tests
         {
             _device = device;
             _device.Mute = false;
-            _device.Answer = command => command == "CR" ? "OK\r" : command == "STX" ? "\x02" + "A\rB\x03" : command == "FIXED" ? "12345" : null;
         }
 
         private SerialRequestClient Open()
@@ -131,11 +125,6 @@ namespace Keyence.AR.Communication.Tests
             SerialRequestClient client = _device.NewClient();
             Assert.Equal(CommunicationResult.Success, client.Open());
             return client;
-        }
-
-        private static byte[] Ascii(string text)
-        {
-            return Encoding.ASCII.GetBytes(text);
         }
 
         [Fact]
@@ -185,16 +174,7 @@ namespace Keyence.AR.Communication.Tests
         {
             using (SerialRequestClient client = Open())
             {
-                byte[] reply;
-                Assert.Equal(CommunicationResult.Success, client.Request(Ascii("CR\r"), 3, out reply));
-                Assert.Equal("OK\r", Encoding.ASCII.GetString(reply));
-                Assert.Equal(CommunicationResult.Success, client.Request(Ascii("STX\r"), 4, out reply));
-                Assert.Equal("\x02" + "A\rB\x03", Encoding.ASCII.GetString(reply));
-                Assert.Equal(CommunicationResult.Success, client.Request(Ascii("FIXED\r"), 6, out reply, 5));
-                Assert.Equal("12345", Encoding.ASCII.GetString(reply));
-
-                Assert.Equal(CommunicationResult.Success, client.Send(Ascii("PLAIN\r"), 6));
-                Assert.True(Helpers.WaitUntil(() => Array.IndexOf(_device.Commands, "PLAIN") >= 0));
+                RequestClientJobs.Requests(client, () => _device.Commands);
             }
         }
 
@@ -203,29 +183,7 @@ namespace Keyence.AR.Communication.Tests
         {
             using (SerialRequestClient client = Open())
             {
-                client.CommandTimeout = 200;
-                byte[] got = null;
-                ManualResetEventSlim done = new ManualResetEventSlim();
-                Assert.Equal(CommunicationResult.Success, client.ReceiveAsync((data, endPoint) => { got = data; done.Set(); }, endPoint => done.Set(), true));
-                _device.Write("PUSH\r");
-                Assert.True(done.Wait(5000));
-                Assert.Equal("PUSH\r", Encoding.ASCII.GetString(got));
-
-                done.Reset();
-                Assert.Equal(CommunicationResult.Success, client.ReceiveAsync((data, endPoint) => { }, endPoint => done.Set(), false));
-                Assert.True(done.Wait(5000));
-
-                List<ExitStatus> statuses = new List<ExitStatus>();
-                CountdownEvent exits = new CountdownEvent(2);
-                Assert.Equal(CommunicationResult.Success, client.ReceiveAsync((status, data, endPoint) => { statuses.Add(status); exits.Signal(); }, () => false, false));
-                Assert.True(exits.Wait(5000));
-                Assert.Equal(new[] { ExitStatus.Timeout, ExitStatus.Error }, statuses);
-
-                ExitStatus? canceled = null;
-                done.Reset();
-                Assert.Equal(CommunicationResult.Success, client.ReceiveAsync((status, data, endPoint) => { canceled = status; done.Set(); }, () => true, true));
-                Assert.True(done.Wait(5000));
-                Assert.Equal(ExitStatus.Canceled, canceled);
+                RequestClientJobs.ReceiveAsync(client);
             }
         }
 
@@ -241,7 +199,7 @@ namespace Keyence.AR.Communication.Tests
                 Assert.True(Helpers.WaitUntil(() => { lock (frames) { return frames.Count == 2; } }));
                 Assert.Equal(new[] { "A1", "B2" }, frames);
 
-                client.SetDataHeaderTerminator(Ascii("<"), Ascii(">"));
+                client.SetDataHeaderTerminator(RequestClientJobs.Ascii("<"), RequestClientJobs.Ascii(">"));
                 _device.Write("<C\r3>");
                 Assert.True(Helpers.WaitUntil(() => { lock (frames) { return frames.Count == 3; } }));
                 Assert.Equal("C\r3", frames[2]);

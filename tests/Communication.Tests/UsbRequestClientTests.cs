@@ -11,8 +11,8 @@ namespace Keyence.AR.Communication.Tests
 {
     /// <summary>
     /// Plays Device1 for the USB stand-in: a command pipe listener that answers each command
-    /// (its text up to CR) through Answer, and a data pipe listener the test pushes frames on.
-    /// Device2's ports stay free, so nothing answers there.
+    /// (its text up to CR) through RequestClientJobs.Answer, and a data pipe listener the test
+    /// pushes frames on. Device2's ports stay free, so nothing answers there.
     /// </summary>
     public sealed class UsbDevice : IDisposable
     {
@@ -45,8 +45,6 @@ namespace Keyence.AR.Communication.Tests
             new Thread(AcceptCommands) { IsBackground = true }.Start();
             new Thread(AcceptData) { IsBackground = true }.Start();
         }
-
-        public Func<string, string> Answer { get; set; }
 
         public string[] Commands
         {
@@ -132,7 +130,7 @@ namespace Keyence.AR.Communication.Tests
                     {
                         _commands.Add(line.ToString());
                     }
-                    string reply = Answer?.Invoke(line.ToString());
+                    string reply = RequestClientJobs.Answer(line.ToString());
                     line.Clear();
                     if (reply != null)
                     {
@@ -163,7 +161,6 @@ namespace Keyence.AR.Communication.Tests
         public UsbRequestClientTests(UsbDevice device)
         {
             _device = device;
-            _device.Answer = command => command == "CR" ? "OK\r" : command == "STX" ? "\x02" + "A\rB\x03" : command == "FIXED" ? "12345" : null;
         }
 
         private static UsbRequestClient NewClient()
@@ -181,11 +178,6 @@ namespace Keyence.AR.Communication.Tests
             Assert.Equal(CommunicationResult.Success, client.Open());
             Assert.True(Helpers.WaitUntil(() => _device.DataPipes > dataPipes));
             return client;
-        }
-
-        private static byte[] Ascii(string text)
-        {
-            return Encoding.ASCII.GetBytes(text);
         }
 
         private static bool Count(List<string> frames, int count)
@@ -213,16 +205,7 @@ namespace Keyence.AR.Communication.Tests
         {
             using (UsbRequestClient client = Open())
             {
-                byte[] reply;
-                Assert.Equal(CommunicationResult.Success, client.Request(Ascii("CR\r"), 3, out reply));
-                Assert.Equal("OK\r", Encoding.ASCII.GetString(reply));
-                Assert.Equal(CommunicationResult.Success, client.Request(Ascii("STX\r"), 4, out reply));
-                Assert.Equal("\x02" + "A\rB\x03", Encoding.ASCII.GetString(reply));
-                Assert.Equal(CommunicationResult.Success, client.Request(Ascii("FIXED\r"), 6, out reply, 5));
-                Assert.Equal("12345", Encoding.ASCII.GetString(reply));
-
-                Assert.Equal(CommunicationResult.Success, client.Send(Ascii("PLAIN\r"), 6));
-                Assert.True(Helpers.WaitUntil(() => Array.IndexOf(_device.Commands, "PLAIN") >= 0));
+                RequestClientJobs.Requests(client, () => _device.Commands);
             }
         }
 
@@ -231,25 +214,7 @@ namespace Keyence.AR.Communication.Tests
         {
             using (UsbRequestClient client = Open())
             {
-                client.CommandTimeout = 200;
-                byte[] got = null;
-                ManualResetEventSlim done = new ManualResetEventSlim();
-                Assert.Equal(CommunicationResult.Success, client.Send(Ascii("CR\r"), 3));
-                Assert.Equal(CommunicationResult.Success, client.ReceiveAsync((data, endPoint) => { got = data; done.Set(); }, endPoint => done.Set(), true));
-                Assert.True(done.Wait(5000));
-                Assert.Equal("OK\r", Encoding.ASCII.GetString(got));
-
-                List<ExitStatus> statuses = new List<ExitStatus>();
-                CountdownEvent exits = new CountdownEvent(2);
-                Assert.Equal(CommunicationResult.Success, client.ReceiveAsync((status, data, endPoint) => { statuses.Add(status); exits.Signal(); }, () => false, false));
-                Assert.True(exits.Wait(5000));
-                Assert.Equal(new[] { ExitStatus.Timeout, ExitStatus.Error }, statuses);
-
-                ExitStatus? canceled = null;
-                done.Reset();
-                Assert.Equal(CommunicationResult.Success, client.ReceiveAsync((status, data, endPoint) => { canceled = status; done.Set(); }, () => true, true));
-                Assert.True(done.Wait(5000));
-                Assert.Equal(ExitStatus.Canceled, canceled);
+                RequestClientJobs.ReceiveAsync(client);
             }
         }
 
@@ -267,7 +232,7 @@ namespace Keyence.AR.Communication.Tests
                 Assert.True(Count(frames, 2));
                 Assert.Equal(new[] { "A1", "B2" }, frames);
 
-                client.SetDataHeaderTerminator(Ascii("\x02"), Ascii("\x03"));
+                client.SetDataHeaderTerminator(RequestClientJobs.Ascii("\x02"), RequestClientJobs.Ascii("\x03"));
                 client.UseFormatLength = true;
                 _device.Push("\x02" + "0003X\x03Y\x03");
                 Assert.True(Count(frames, 3));
@@ -320,7 +285,7 @@ namespace Keyence.AR.Communication.Tests
                 client.ContinueOnTimeout = true;
                 byte[] reply;
 
-                Assert.Equal(CommunicationResult.Timeout, client.Request(Ascii("SILENT\r"), 7, out reply));
+                Assert.Equal(CommunicationResult.Timeout, client.Request(RequestClientJobs.Ascii("SILENT\r"), 7, out reply));
                 Assert.True(client.CanContinue);
                 Assert.Equal(CommunicationResult.Timeout, client.LastCommandError);
             }
