@@ -6,9 +6,10 @@ using System.Net.Sockets;
 namespace Keyence.AR.Communication
 {
     /// <summary>
-    /// TCP channel to one remote end point. The socket, the stream and the reader buffers are only
-    /// touched under _tcpLock. FtpRequestClient uses one for its control connection, read through
-    /// the reader, and one for each data connection, read through Stream.
+    /// TCP channel to one remote end point. The socket and the stream are only swapped under
+    /// _tcpLock; Receive reads outside it, through the reader's own lock. FtpRequestClient uses one
+    /// for its control connection, read through the reader, and one for each data connection, read
+    /// through Stream.
     /// </summary>
     internal class TcpCommunication : IDisposable
     {
