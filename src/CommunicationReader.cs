@@ -60,7 +60,8 @@ namespace Keyence.AR.Communication
         public int MaxDataLength { get; set; }
 
         /// <summary>
-        /// True while registered bytes are unread.
+        /// True while a whole frame waits: the one ReadBuffer would hand out. The bytes of an
+        /// unfinished frame alone do not count.
         /// </summary>
         public bool BufferAvailable
         {
@@ -68,7 +69,8 @@ namespace Keyence.AR.Communication
             {
                 lock (_lock)
                 {
-                    return _buffer.Count > 0;
+                    int start, bodyStart, bodyEnd, end;
+                    return FindFrame(_buffer.ToArray(), _buffer.Count, out start, out bodyStart, out bodyEnd, out end);
                 }
             }
         }

@@ -263,7 +263,9 @@ namespace Keyence.AR.Communication
                 catch (ObjectDisposedException)
                 {
                 }
-                _stream.Close();
+                // Closing the socket, not the stream, makes a read still running on another
+                // thread (Cancel during a transfer) fail as an IOException.
+                _socket.Close();
                 _stream = null;
                 _socket = null;
                 _reader.CleanBuffers();

@@ -40,8 +40,9 @@ namespace Keyence.AR.Communication.Tests
             // A frame split over two reads comes out once it is whole.
             Register(reader, "O");
             Assert.Null(Next(reader));
-            Assert.True(reader.BufferAvailable);
+            Assert.False(reader.BufferAvailable);
             Register(reader, "K\r");
+            Assert.True(reader.BufferAvailable);
             Assert.Equal("OK\r", Next(reader));
 
             // Two frames in one read; the CR inside STX...ETX does not end that frame.

@@ -212,8 +212,13 @@ namespace Keyence.AR.Communication.Tests
             using (FtpRequestClient client = Open())
             {
                 CancellingStream target = new CancellingStream { Client = client };
-                Assert.NotEqual(CommunicationResult.Success, client.Download("large.bin", target));
+                // The server's own code decides: 226 when it had sent the whole file, else a 4xx.
+                int cancelled = client.Download("large.bin", target).ErrorCode;
+                Assert.True(cancelled == 0 || cancelled / 100 == 4, cancelled.ToString());
                 Assert.True(target.Length < 4 << 20);
+                MemoryStream again = new MemoryStream();
+                Assert.Equal(CommunicationResult.Success, client.Download("large.bin", again));
+                Assert.Equal(Bytes(4 << 20), again.ToArray());
 
                 Assert.Equal(CommunicationResult.Success, client.ForceClose());
                 Assert.False(client.IsOpen);

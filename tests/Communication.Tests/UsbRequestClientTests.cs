@@ -238,10 +238,22 @@ namespace Keyence.AR.Communication.Tests
                 Assert.True(Count(frames, 3));
                 Assert.Equal("X\x03Y", frames[2]);
 
+                // An unfinished frame held by the reader does not keep ClearDataBuffer waiting,
+                // with DataTimeout left at its default.
+                _device.Push("\x02" + "00");
+                Thread.Sleep(200);
                 Assert.Equal(CommunicationResult.Success, client.EndReceiveData());
                 _device.Push("\x02" + "0004late\x03");
                 Thread.Sleep(300);
-                client.ClearDataBuffer();
+                Thread clear = new Thread(client.ClearDataBuffer);
+                clear.Start();
+                bool cleared = clear.Join(2000);
+                if (!cleared)
+                {
+                    // Ends the wait, so the test fails instead of hanging.
+                    _device.CloseDataPipe();
+                }
+                Assert.True(cleared);
                 Assert.Equal(CommunicationResult.Success, client.BeginReceiveData(collect));
                 _device.Push("\x02" + "0004next\x03");
                 Assert.True(Count(frames, 4));
