@@ -107,8 +107,15 @@ namespace Keyence.AR.SrSerialProtocolApi
         private static readonly Dictionary<string, SrSerialProtocolSettings> _settings = new Dictionary<string, SrSerialProtocolSettings>();
         private static int _nextHandle;
 
+        /// <summary>
+        /// Opens the port with the line's defaults: its caller sets its own settings next, and a search's last try may be refused again at open.
+        /// </summary>
         public static int OpenDirect(string port)
         {
+            lock (_lock)
+            {
+                _settings.Remove(port);
+            }
             return OpenLine(port);
         }
 

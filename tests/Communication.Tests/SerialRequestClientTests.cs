@@ -166,6 +166,10 @@ namespace Keyence.AR.Communication.Tests
                 Assert.True(open.Join(5000));
                 Assert.False(result);
                 Assert.True(watch.ElapsedMilliseconds < 3000);
+
+                _device.Mute = false;
+                client.AutoConnectMode = false;
+                Assert.Equal(CommunicationResult.Success, client.Open());
             }
         }
 
