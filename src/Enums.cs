@@ -9,6 +9,7 @@ namespace Keyence.AR.Communication
         Udp,
         Ftp,
         SerialPort,
+        Usb,
     }
 
     /// <summary>

@@ -922,10 +922,11 @@ namespace Keyence.AR.Communication
                 }
                 else
                 {
-                    // On every path except a non-200 reply, CanContinue is put back to its value
-                    // from before the NOOP. Any error queued by the transport stays pending until
-                    // the next public operation calls ReportError.
-                    CanContinue = canContinue;
+                    // On every path except a non-200 reply, CanContinue keeps no more than its
+                    // value from before the NOOP: a Close meanwhile or a failed NOOP leaves it
+                    // false. Any error queued by the transport stays pending until the next public
+                    // operation calls ReportError.
+                    CanContinue = canContinue && CanContinue;
                 }
             }
         }
@@ -1086,6 +1087,7 @@ namespace Keyence.AR.Communication
         private CommunicationResult Store(string remoteName, Stream stream)
         {
             int returnCode = 1013;
+            CommunicationResult transferResult = CommunicationResult.Success;
 
             try
             {
@@ -1114,9 +1116,10 @@ namespace Keyence.AR.Communication
                         return Error(CommunicationResult.Closed);
                     }
                     // The source stream is copied in 1024-byte chunks until Read returns 0. A
-                    // failed write on the data connection is reported as
-                    // FtpStoreInvalidCommunicationStream. A failed read from the caller's stream
-                    // falls to the outer IOException handler.
+                    // failed write on the data connection (Cancel, for one) ends the copy and is
+                    // reported as FtpStoreInvalidCommunicationStream once the server's completion
+                    // reply has been read. A failed read from the caller's stream falls to the
+                    // outer IOException handler.
                     while (0 != (readByte = stream.Read(bytes, 0, bytes.Length)))
                     {
                         try
@@ -1125,15 +1128,18 @@ namespace Keyence.AR.Communication
                         }
                         catch (IOException)
                         {
-                            return Error(ApplicationError.FtpStoreInvalidCommunicationStream, Properties.Resources.FORMAT_ERROR_FTP);
+                            transferResult = Error(ApplicationError.FtpStoreInvalidCommunicationStream, Properties.Resources.FORMAT_ERROR_FTP);
+                            break;
                         }
                         catch (ObjectDisposedException)
                         {
-                            return Error(ApplicationError.FtpStoreInvalidCommunicationStream, Properties.Resources.FORMAT_ERROR_FTP);
+                            transferResult = Error(ApplicationError.FtpStoreInvalidCommunicationStream, Properties.Resources.FORMAT_ERROR_FTP);
+                            break;
                         }
                         catch (NotSupportedException)
                         {
-                            return Error(ApplicationError.FtpStoreInvalidCommunicationStream, Properties.Resources.FORMAT_ERROR_FTP);
+                            transferResult = Error(ApplicationError.FtpStoreInvalidCommunicationStream, Properties.Resources.FORMAT_ERROR_FTP);
+                            break;
                         }
                     }
                 }
@@ -1167,8 +1173,11 @@ namespace Keyence.AR.Communication
             string completeMessage = null;
             // The data connection was closed in the finally block above. Closing it marks end of
             // file for the server, which sends the completion reply (226 expected) only afterward.
-            // Argument exceptions above also arrive here without being reported.
+            // Argument exceptions above also arrive here without being reported. The reply is read
+            // after a failed write too, so the next command does not take it for its own; the
+            // write failure stays the result.
             var receiveResult = ReceiveMessage(ref completeMessage);
+            if (!transferResult.Result) return transferResult;
             if (!receiveResult.Result) return receiveResult;
             returnCode = DecodeFtpResponse(completeMessage);
             if (returnCode == RESPONSE_TRANSFER_COMPLETE)
@@ -1198,6 +1207,7 @@ namespace Keyence.AR.Communication
         private CommunicationResult Retrieve(string remoteName, Stream stream)
         {
             int returnCode = 1014;
+            CommunicationResult transferResult = CommunicationResult.Success;
 
             try
             {
@@ -1255,7 +1265,11 @@ namespace Keyence.AR.Communication
             catch (ArgumentNullException) { }
             catch (ArgumentOutOfRangeException) { }
             catch (ArgumentException) { }
-            catch (IOException) { }
+            catch (IOException)
+            {
+                transferResult = Error(ApplicationError.FtpRetrieveInvalidCommunicationStream,
+                                        Properties.Resources.FORMAT_ERROR_FTP);
+            }
             catch (NotSupportedException)
             {
                 return Error(ApplicationError.FtpRetrieveInvalidCommunicationStream,
@@ -1274,10 +1288,12 @@ namespace Keyence.AR.Communication
 
             // 完了通知受信
             string completeMessage = null;
-            // An IOException from the data connection, for example after Cancel closed it, is not
-            // reported above. The method still reads the completion reply, so the server's own
-            // code (226 or a 4xx) decides the result.
+            // An IOException from the data connection, for example after Cancel closed it, is
+            // recorded above. The method still reads the completion reply, so the next command
+            // does not take it for its own; the download is incomplete, so even a 226 from the
+            // server leaves the read failure as the result.
             var receiveResult = ReceiveMessage(ref completeMessage);
+            if (!transferResult.Result) return transferResult;
             if (!receiveResult.Result) return receiveResult;
             returnCode = DecodeFtpResponse(completeMessage);
             if (returnCode == RESPONSE_TRANSFER_COMPLETE)
@@ -1307,6 +1323,7 @@ namespace Keyence.AR.Communication
         private CommunicationResult List(string remotePath, Stream stream)
         {
             int returnCode = 1001;
+            CommunicationResult transferResult = CommunicationResult.Success;
 
             try
             {
@@ -1369,7 +1386,11 @@ namespace Keyence.AR.Communication
             catch (ArgumentNullException) { }
             catch (ArgumentOutOfRangeException) { }
             catch (ArgumentException) { }
-            catch (IOException) { }
+            catch (IOException)
+            {
+                // A failed read on the data connection leaves the listing incomplete.
+                transferResult = Error(ApplicationError.FtpListFailed, Properties.Resources.FORMAT_ERROR_FTP);
+            }
             catch (NotSupportedException)
             {
                 return Error(CommunicationResult.Closed);
@@ -1384,6 +1405,7 @@ namespace Keyence.AR.Communication
             // 完了通知受信
             string completeMessage = null;
             var receiveResult = ReceiveMessage(ref completeMessage);
+            if (!transferResult.Result) return transferResult;
             if (!receiveResult.Result) return receiveResult;
             returnCode = DecodeFtpResponse(completeMessage);
             if (returnCode == RESPONSE_TRANSFER_COMPLETE)
@@ -1452,9 +1474,9 @@ namespace Keyence.AR.Communication
         {
             try
             {
-                // Encoding.ASCII replaces every non-ASCII character with '?'. A file or path name
-                // with such characters reaches the server altered.
-                byte[] bytes = Encoding.ASCII.GetBytes(message + TERMINATOR);
+                // UTF-8, as the listing is read, so a name from GetFileList reaches the server
+                // unchanged.
+                byte[] bytes = Encoding.UTF8.GetBytes(message + TERMINATOR);
                 return _commandCommunication.Send(bytes, bytes.Length);
             }
             catch (ArgumentNullException) { }
@@ -1596,9 +1618,8 @@ namespace Keyence.AR.Communication
             // _stopNoop counts nested Stop/Restart pairs. The timer is re-armed only when the
             // count drops back to zero, so an inner Restart cannot wake the keep-alive while an
             // outer operation still holds the connection.
-            --_stopNoop;
-
-            if (_stopNoop == 0)
+            // Interlocked, as Cancel may run on another thread during a transfer.
+            if (Interlocked.Decrement(ref _stopNoop) == 0)
             {
                 lock (_timerLock)
                 {
@@ -1624,7 +1645,7 @@ namespace Keyence.AR.Communication
         {
             // The count goes up even after disposal, so the Stop/Restart pairing stays balanced.
             // Only the Change call is skipped once the timer is disposed.
-            ++_stopNoop;
+            Interlocked.Increment(ref _stopNoop);
 
             lock (_timerLock)
             {
@@ -1903,11 +1924,10 @@ namespace Keyence.AR.Communication
         {
             // Errors raised by the control connection go through the same state update and the
             // same one-slot queue as errors raised by this class. They are reported at the end of
-            // the current operation.
+            // the current operation. The state is updated whether or not anyone is subscribed.
+            UpdateState(e.Detail);
             if (null != ErrorOccurred)
             {
-                UpdateState(e.Detail);
-
                 lock (_errorLock)
                 {
                     _error = e;

@@ -86,8 +86,7 @@ namespace Keyence.AR.Communication
         // Constructor
         public SerialCommunication()
         {
-            // With -1, ReceiveAsync checks for data once and reports Timeout at once if nothing is
-            // there.
+            // With -1, ReceiveAsync waits for data without limit.
             this.Timeout = -1;
             this.LastError = CommunicationResult.Success;
         }
@@ -496,15 +495,16 @@ namespace Keyence.AR.Communication
                           }
                       }
 
-                      if (remainingTimeout <= 0)
+                      if (remainingTimeout == 0)
                       {
                           result = CommunicationResult.Timeout;
                           break;
                       }
 
-                      Thread.Sleep(Math.Min(TIMEOUT_CHECK_INTERVAL, remainingTimeout));
+                      // A negative Timeout waits without limit: it is never counted down.
+                      Thread.Sleep(remainingTimeout < 0 ? TIMEOUT_CHECK_INTERVAL : Math.Min(TIMEOUT_CHECK_INTERVAL, remainingTimeout));
 
-                      remainingTimeout = Math.Max(remainingTimeout - TIMEOUT_CHECK_INTERVAL, 0);
+                      remainingTimeout = remainingTimeout < 0 ? remainingTimeout : Math.Max(remainingTimeout - TIMEOUT_CHECK_INTERVAL, 0);
                   }
 
                   if (result)
@@ -589,15 +589,16 @@ namespace Keyence.AR.Communication
                           }
                       }
 
-                      if (remainingTimeout <= 0)
+                      if (remainingTimeout == 0)
                       {
                           result = CommunicationResult.Timeout;
                           break;
                       }
 
-                      Thread.Sleep(Math.Min(TIMEOUT_CHECK_INTERVAL, remainingTimeout));
+                      // A negative Timeout waits without limit: it is never counted down.
+                      Thread.Sleep(remainingTimeout < 0 ? TIMEOUT_CHECK_INTERVAL : Math.Min(TIMEOUT_CHECK_INTERVAL, remainingTimeout));
 
-                      remainingTimeout = Math.Max(remainingTimeout - TIMEOUT_CHECK_INTERVAL, 0);
+                      remainingTimeout = remainingTimeout < 0 ? remainingTimeout : Math.Max(remainingTimeout - TIMEOUT_CHECK_INTERVAL, 0);
                   }
 
                   if (result)
@@ -617,9 +618,13 @@ namespace Keyence.AR.Communication
                           this.HandleResult(result);
                       }
 
-                      // Runs for every failure, so a timeout reports Timeout first and then Error
-                      // to exitAction.
-                      exitAction(ExitStatus.Error, null, null);
+                      // A timeout was reported as Timeout above; every other failure is reported
+                      // as Error, so exitAction runs once.
+                      if ((int)result != 4 &&
+                          (int)result != 10060)
+                      {
+                          exitAction(ExitStatus.Error, null, null);
+                      }
                   }
               });
 
@@ -902,15 +907,16 @@ namespace Keyence.AR.Communication
         }
 
         /// <summary>
-        /// Drains whatever the port currently reports as available, then empties the reader's
-        /// buffers. The loop body is empty because the condition does the reading. It stops when no
-        /// data is available or a read returns 0. Exceptions only end the draining; the reader
-        /// buffers are still cleaned.
+        /// Empties the reader's buffers, then drains whatever the port currently reports as
+        /// available; a frame the reader held therefore does not start a read that waits for more.
+        /// The loop body is empty because the condition does the reading. It stops when no data is
+        /// available or a read returns 0. Exceptions only end the draining.
         /// </summary>
         public void ClearBuffer()
         {
             lock (this._serialLock)
             {
+                _reader.CleanBuffers();
                 if (this.Stream != null)
                 {
                     byte[] buffer = new byte[SerialCommunication.BUFFERSIZE];
@@ -932,7 +938,6 @@ namespace Keyence.AR.Communication
                     catch (SocketException) { }
                     catch (NullReferenceException) { }
                 }
-                _reader.CleanBuffers();
             }
         }
 
@@ -1079,7 +1084,7 @@ namespace Keyence.AR.Communication
             LogAccessor.Log.Info(result.GetDebugInfo());
             if (this.ErrorOccurred != null)
             {
-                this.ErrorOccurred(this, new CommunicationErrorEventArgs(CommunicationProtocol.Tcp, result));
+                this.ErrorOccurred(this, new CommunicationErrorEventArgs(CommunicationProtocol.SerialPort, result));
             }
 
             return result;

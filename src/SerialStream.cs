@@ -107,6 +107,7 @@ namespace Keyence.AR.Communication
         /// </summary>
         private AutoResetEvent _runEvent = new AutoResetEvent(false);
         private AutoResetEvent _stopEvent = new AutoResetEvent(false);
+        private Boolean _disposed;
 
         /// <summary>
         /// SerialStreamを生成します。
@@ -168,12 +169,12 @@ namespace Keyence.AR.Communication
                     throw new IOException();
                 }
                 // On a partial write the sent bytes are dropped from a copy of the buffer. It then
-                // waits without limit for output to drain before sending the rest.
+                // waits up to WriteTimeout for output to drain before sending the rest.
                 count -= result;
                 if (0 < count)
                 {
                     buffer = buffer.Skip(result).ToArray();
-                    if (SrSerialProtocol.WriteWait(this._serialHandle, UInt32.MaxValue) < 0)
+                    if (SrSerialProtocol.WriteWait(this._serialHandle, (UInt32)this.WriteTimeout) < 0)
                     {
                         throw new IOException();
                     }
@@ -227,28 +228,29 @@ namespace Keyence.AR.Communication
             this._readAction = new Action(() =>
             {
                 // A status of -1 means nothing has arrived yet. Polling every 100 ms lets the loop
-                // notice a closed wait handle and stop.
+                // notice a closed wait handle or a disposed stream and stop.
                 Int32 status = SrSerialProtocol.ReadWait(_serialHandle, ASYNC_READ_INTERVAL);
                 // 定期的にチェックを入れて、BeginRead時における接続を終了させる必要がある
                 // （接続が切れたらstreamは使用できないため）
                 while (status < 0)
                 {
                     // データの送受信待ち以外で返却された場合には、ループから抜ける
-                    if (status != -1 || result.AsyncWaitHandle.SafeWaitHandle.IsClosed)
+                    if (status != -1 || result.AsyncWaitHandle.SafeWaitHandle.IsClosed || _disposed)
                     {
                         LogAccessor.Log.Verbose("<RS-232C> Terminating Async Operation ({0})", status);
                         break;
                     }
                     status = SrSerialProtocol.ReadWait(_serialHandle, ASYNC_READ_INTERVAL);
                 }
-                // Both 0 and -1 read whatever is available. Any other negative status completes
-                // with ReadCount 0.
+                // Both 0 and -1 read whatever is available, unless the caller closed the handle:
+                // an abandoned read leaves the bytes for a later one. Any other negative status
+                // completes with ReadCount 0.
                 result.ReadCount = 0;
-                if (status == 0)
+                if (status == 0 && !result.AsyncWaitHandle.SafeWaitHandle.IsClosed)
                 {
                     result.ReadCount = SrSerialProtocol.Read(_serialHandle, buffer, count);
                 }
-                else if (status == -1)
+                else if (status == -1 && !result.AsyncWaitHandle.SafeWaitHandle.IsClosed)
                 {
                     // ASYNC_READ_INTERVALごとのポーリング待ちにより処理が戻った場合の処理
                     result.ReadCount = SrSerialProtocol.Read(_serialHandle, buffer, count);
@@ -310,8 +312,11 @@ namespace Keyence.AR.Communication
         /// </summary>
         public override void Flush()
         {
-            // The wait result is ignored, so Flush never reports a timeout.
-            SrSerialProtocol.WriteWait(_serialHandle, (uint)WriteTimeout);
+            // Output that does not drain within WriteTimeout, or a failed wait, is an IOException.
+            if (SrSerialProtocol.WriteWait(_serialHandle, (uint)WriteTimeout) < 0)
+            {
+                throw new IOException();
+            }
         }
 
         /// <summary>
@@ -326,10 +331,11 @@ namespace Keyence.AR.Communication
         protected override void Dispose(Boolean disposing)
         {
             // _stopEvent is set before the events are closed so the read thread can leave its
-            // loop.
+            // loop. A second Dispose does nothing more.
             base.Dispose(disposing);
-            if (disposing)
+            if (disposing && !_disposed)
             {
+                _disposed = true;
                 _stopEvent.Set();
                 _runEvent.Close();
                 _stopEvent.Close();

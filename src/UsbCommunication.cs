@@ -497,15 +497,15 @@ namespace Keyence.AR.Communication
                     }
 
                     // Example: with Timeout 35 the loop sleeps 10, 10, 10 and 5 ms, checks once
-                    // more at 0 and then times out. A Timeout of zero or less checks once and then
-                    // times out.
-                    if (time <= 0)
+                    // more at 0 and then times out. A Timeout of zero checks once and then times
+                    // out; a negative one waits without limit, so it is never counted down.
+                    if (time == 0)
                     {
                         result = CommunicationResult.Timeout;
                         break;
                     }
-                    Thread.Sleep(Math.Min(TIMEOUT_CHECK_INTERVAL, time));
-                    time = Math.Max(time - TIMEOUT_CHECK_INTERVAL, 0);
+                    Thread.Sleep(time < 0 ? TIMEOUT_CHECK_INTERVAL : Math.Min(TIMEOUT_CHECK_INTERVAL, time));
+                    time = time < 0 ? time : Math.Max(time - TIMEOUT_CHECK_INTERVAL, 0);
                 }
 
                 if (!result)
@@ -585,13 +585,13 @@ namespace Keyence.AR.Communication
                         }
                     }
 
-                    if (time <= 0)
+                    if (time == 0)
                     {
                         result = CommunicationResult.Timeout;
                         break;
                     }
-                    Thread.Sleep(Math.Min(TIMEOUT_CHECK_INTERVAL, time));
-                    time = Math.Max(time - TIMEOUT_CHECK_INTERVAL, 0);
+                    Thread.Sleep(time < 0 ? TIMEOUT_CHECK_INTERVAL : Math.Min(TIMEOUT_CHECK_INTERVAL, time));
+                    time = time < 0 ? time : Math.Max(time - TIMEOUT_CHECK_INTERVAL, 0);
                 }
 
                 if (!result)
@@ -599,7 +599,7 @@ namespace Keyence.AR.Communication
                     if (result == CommunicationResult.Timeout ||
                         result == CommunicationResult.Timeout_)
                     {
-                        // A timeout causes two exitAction calls, first Timeout here and then Error
+                        // A timeout is reported as Timeout alone; any other failure as Error
                         // below.
                         exitAction(ExitStatus.Timeout, null, null);
                     }
@@ -608,7 +608,11 @@ namespace Keyence.AR.Communication
                         HandleResult(result);
                     }
 
-                    exitAction(ExitStatus.Error, null, null);
+                    if (result != CommunicationResult.Timeout &&
+                        result != CommunicationResult.Timeout_)
+                    {
+                        exitAction(ExitStatus.Error, null, null);
+                    }
                     return;
                 }
                 exitAction(ExitStatus.Received, data, null);
@@ -906,12 +910,14 @@ namespace Keyence.AR.Communication
         {
             lock (_usbLock)
             {
+                // The reader buffers are cleared first, so DataAvailable reports only the port and
+                // a frame the reader held does not start a read that waits for more.
+                _reader.CleanBuffers();
                 if (Stream != null)
                 {
                     byte[] data = new byte[BUFFERSIZE];
 
-                    // Drains until no data is ready or a read returns 0. Every failure is ignored,
-                    // and the reader buffers are cleared either way.
+                    // Drains until no data is ready or a read returns 0. Every failure is ignored.
                     try
                     {
                         while (DataAvailable && Stream.Read(data, 0, BUFFERSIZE) != 0) ;
@@ -941,7 +947,6 @@ namespace Keyence.AR.Communication
                     {
                     }
                 }
-                _reader.CleanBuffers();
             }
         }
 
@@ -1078,7 +1083,7 @@ namespace Keyence.AR.Communication
 
             if (ErrorOccurred != null)
             {
-                ErrorOccurred(this, new CommunicationErrorEventArgs(CommunicationProtocol.Tcp, result));
+                ErrorOccurred(this, new CommunicationErrorEventArgs(CommunicationProtocol.Usb, result));
             }
             return result;
         }

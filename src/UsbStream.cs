@@ -41,6 +41,7 @@ namespace Keyence.AR.Communication
 
         private AutoResetEvent _runEvent = new AutoResetEvent(false);
         private AutoResetEvent _stopEvent = new AutoResetEvent(false);
+        private bool _disposed;
 
         public UsbStream(int usbPort)
         {
@@ -84,14 +85,14 @@ namespace Keyence.AR.Communication
             {
                 // The device may accept only part of the data. For example, with count 10 and
                 // write 4, the remaining 6 bytes are shifted to the front and sent after
-                // WriteWait.
+                // WriteWait, which waits up to WriteTimeout.
                 int write = SrUsbAdapter.Write(_usbPort, buffer, count);
                 if (write < 0) throw new IOException();
                 count = count - write;
                 if (0 < count)
                 {
                     buffer = buffer.Skip(write).ToArray();
-                    if (SrUsbAdapter.WriteWait(_usbPort, uint.MaxValue) < 0) throw new IOException();
+                    if (SrUsbAdapter.WriteWait(_usbPort, (uint)WriteTimeout) < 0) throw new IOException();
                 }
             }
         }
@@ -115,11 +116,11 @@ namespace Keyence.AR.Communication
             {
                 int wait = SrUsbAdapter.ReadWait(_usbPort, ASYNC_READ_INTERVAL);
 
-                // A result of -1 keeps polling until the handle is closed. Any other negative
-                // result ends the loop at once.
+                // A result of -1 keeps polling until the handle is closed or the stream is
+                // disposed. Any other negative result ends the loop at once.
                 while (wait < 0)
                 {
-                    if (wait != -1 || result.AsyncWaitHandle.SafeWaitHandle.IsClosed)
+                    if (wait != -1 || result.AsyncWaitHandle.SafeWaitHandle.IsClosed || _disposed)
                     {
                         LogAccessor.Log.Verbose("<USB> Terminating Async Operation ({0})", wait);
                         break;
@@ -128,8 +129,9 @@ namespace Keyence.AR.Communication
                 }
                 result.ReadCount = 0;
                 // In that case ReadCount stays 0, but IsCompleted is still set and the callback
-                // still runs.
-                if (wait == 0 || wait == -1)
+                // still runs. A read whose handle the caller closed reads nothing, so the bytes
+                // stay for a later read.
+                if ((wait == 0 || wait == -1) && !result.AsyncWaitHandle.SafeWaitHandle.IsClosed)
                 {
                     result.ReadCount = SrUsbAdapter.Read(_usbPort, buffer, count);
                 }
@@ -166,16 +168,18 @@ namespace Keyence.AR.Communication
         }
 
         public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
-        public override void Flush() { SrUsbAdapter.WriteWait(_usbPort, (uint)WriteTimeout); }
+        public override void Flush() { if (SrUsbAdapter.WriteWait(_usbPort, (uint)WriteTimeout) < 0) throw new IOException(); }
         public override void SetLength(long value) { throw new NotSupportedException(); }
 
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
-            if (disposing)
+            if (disposing && !_disposed)
             {
+                _disposed = true;
                 // Stop is signalled before the events are closed. If the thread then waits on a
-                // closed handle, the ObjectDisposedException ends it quietly.
+                // closed handle, the ObjectDisposedException ends it quietly. A second Dispose
+                // does nothing more.
                 _stopEvent.Set();   // To stop the read thread
                 _runEvent.Close();  // close
                 _stopEvent.Close(); // close

@@ -188,15 +188,37 @@ namespace Keyence.AR.Communication.Tests
         }
 
         /// <summary>
-        /// Calls Cancel from inside the transfer, as another thread would.
+        /// Calls Cancel from inside the transfer, as another thread would: on the first write of
+        /// a download, or the first read of an upload.
         /// </summary>
         private class CancellingStream : MemoryStream
         {
             public FtpRequestClient Client;
 
+            public CancellingStream()
+            {
+            }
+
+            public CancellingStream(byte[] content)
+                : base(content)
+            {
+            }
+
             public override void Write(byte[] buffer, int offset, int count)
             {
                 base.Write(buffer, offset, count);
+                Cancel();
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                int read = base.Read(buffer, offset, count);
+                Cancel();
+                return read;
+            }
+
+            private void Cancel()
+            {
                 if (Client != null)
                 {
                     Client.Cancel();
@@ -212,13 +234,20 @@ namespace Keyence.AR.Communication.Tests
             using (FtpRequestClient client = Open())
             {
                 CancellingStream target = new CancellingStream { Client = client };
-                // The server's own code decides: 226 when it had sent the whole file, else a 4xx.
-                int cancelled = client.Download("large.bin", target).ErrorCode;
-                Assert.True(cancelled == 0 || cancelled / 100 == 4, cancelled.ToString());
+                // A cut download fails even when the server had sent the whole file and says 226.
+                Assert.Equal((int)ApplicationError.FtpRetrieveInvalidCommunicationStream, client.Download("large.bin", target).ErrorCode);
                 Assert.True(target.Length < 4 << 20);
                 MemoryStream again = new MemoryStream();
                 Assert.Equal(CommunicationResult.Success, client.Download("large.bin", again));
                 Assert.Equal(Bytes(4 << 20), again.ToArray());
+
+                // The reply to a cut upload is read with it, so the next upload gets its own replies.
+                int mark = _server.Log.Length;
+                CancellingStream source = new CancellingStream(Bytes(3000)) { Client = client };
+                Assert.Equal((int)ApplicationError.FtpStoreInvalidCommunicationStream, client.Upload("cut.bin", source).ErrorCode);
+                Assert.True(Helpers.WaitUntil(() => _server.Log.Substring(mark).Contains("cut.bin completed")));
+                Assert.Equal(CommunicationResult.Success, client.Upload("whole.bin", new MemoryStream(Bytes(3000))));
+                Assert.Equal(Bytes(3000), File.ReadAllBytes(Path.Combine(_server.Root, "whole.bin")));
 
                 Assert.Equal(CommunicationResult.Success, client.ForceClose());
                 Assert.False(client.IsOpen);

@@ -221,6 +221,16 @@ namespace Keyence.AR.Communication.Tests
         }
 
         [Fact]
+        public void StreamMayBeDisposedTwice()
+        {
+            Stream stream = new SerialStream(-1);
+            stream.Close();
+            // Lets the read thread let go of its wait handles.
+            Thread.Sleep(100);
+            stream.Dispose();
+        }
+
+        [Fact]
         public void AvailablePortsAreListed()
         {
             List<string> ports = new List<string>();

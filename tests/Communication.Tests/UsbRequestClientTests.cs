@@ -263,6 +263,27 @@ namespace Keyence.AR.Communication.Tests
         }
 
         [Fact]
+        public void ClosingTheStreamEndsAPendingReadAndMayBeRepeated()
+        {
+            int handle = SrUsbAdapter.Open(UsbDeviceType.Device1, SrUsbOpenType.SR_USB_OPEN_HISPEED_1);
+            Assert.True(handle >= 0);
+            try
+            {
+                UsbStream stream = new UsbStream(handle);
+                ManualResetEventSlim ended = new ManualResetEventSlim();
+                stream.BeginRead(new byte[16], 0, 16, result => ended.Set(), null);
+                stream.Close();
+                Assert.True(ended.Wait(2000));
+                Thread.Sleep(100);
+                stream.Dispose();
+            }
+            finally
+            {
+                SrUsbAdapter.Close(handle);
+            }
+        }
+
+        [Fact]
         public void DevicesThatAnswerAreCounted()
         {
             using (UsbRequestClient client = NewClient())
