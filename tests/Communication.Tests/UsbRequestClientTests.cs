@@ -272,6 +272,8 @@ namespace Keyence.AR.Communication.Tests
                 UsbStream stream = new UsbStream(handle);
                 ManualResetEventSlim ended = new ManualResetEventSlim();
                 stream.BeginRead(new byte[16], 0, 16, result => ended.Set(), null);
+                // Lets the read start polling: a stop signalled first ends the thread before it.
+                Thread.Sleep(300);
                 stream.Close();
                 Assert.True(ended.Wait(2000));
                 Thread.Sleep(100);
