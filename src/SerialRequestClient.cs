@@ -387,8 +387,8 @@ namespace Keyence.AR.Communication
         /// </summary>
         public SerialRequestClient()
         {
-            _serialCommandCommunication.ErrorOccurred += new EventHandler<CommunicationErrorEventArgs>(_tcpCommandCommunication_ErrorOccurred);
-            _serialDataCommunication.ErrorOccurred += new EventHandler<CommunicationErrorEventArgs>(_tcpDataCommunication_ErrorOccurred);
+            _serialCommandCommunication.ErrorOccurred += new EventHandler<CommunicationErrorEventArgs>(_serialCommandCommunication_ErrorOccurred);
+            _serialDataCommunication.ErrorOccurred += new EventHandler<CommunicationErrorEventArgs>(_serialDataCommunication_ErrorOccurred);
             // Both channels split incoming bytes into frames delimited by 0xFF...CR or STX...ETX.
             // SetDataHeaderTerminator later replaces only the data channel's pairs.
             _serialCommandCommunication.AddHeaderTerminator(BYTES_FF, BYTES_CR);
@@ -1175,14 +1175,14 @@ namespace Keyence.AR.Communication
 
         #region イベント・ハンドラ
 
-        private void _tcpCommandCommunication_ErrorOccurred(object sender, CommunicationErrorEventArgs e)
+        private void _serialCommandCommunication_ErrorOccurred(object sender, CommunicationErrorEventArgs e)
         {
             // Command-channel errors are only stored here. The finally block of the public call in
             // progress raises them.
             UpdateState(e);
         }
 
-        private void _tcpDataCommunication_ErrorOccurred(object sender, CommunicationErrorEventArgs e)
+        private void _serialDataCommunication_ErrorOccurred(object sender, CommunicationErrorEventArgs e)
         {
             // Data-channel errors are raised at once, because no later public call is guaranteed
             // to report them.

@@ -231,8 +231,8 @@ namespace Keyence.AR.Communication
         {
             // A command-channel error is only recorded here and is raised by the finally block of
             // the public call in progress. A data-channel error is raised at once.
-            _usbCommandCommunication.ErrorOccurred += _tcpCommandCommunication_ErrorOccurred;
-            _usbDataCommunication.ErrorOccurred += _tcpDataCommunication_ErrorOccurred;
+            _usbCommandCommunication.ErrorOccurred += _usbCommandCommunication_ErrorOccurred;
+            _usbDataCommunication.ErrorOccurred += _usbDataCommunication_ErrorOccurred;
             // By default each channel accepts frames delimited by either pair.
             // SetDataHeaderTerminator replaces the pairs on the data channel only.
             _usbCommandCommunication.AddHeaderTerminator(BYTES_FF, BYTES_CR);
@@ -466,10 +466,10 @@ namespace Keyence.AR.Communication
                         return result;
                     }
 
-                    var reveivedResult = _usbCommandCommunication.Receive(out responseData);
-                    if (!reveivedResult)
+                    var receivedResult = _usbCommandCommunication.Receive(out responseData);
+                    if (!receivedResult)
                     {
-                        return reveivedResult;
+                        return receivedResult;
                     }
 
                     return CommunicationResult.Success;
@@ -513,10 +513,10 @@ namespace Keyence.AR.Communication
                     }
 
                     // The expected size is passed on to the receive call.
-                    var reveivedResult = _usbCommandCommunication.Receive(out responseData, expectedResponseSize);
-                    if (!reveivedResult)
+                    var receivedResult = _usbCommandCommunication.Receive(out responseData, expectedResponseSize);
+                    if (!receivedResult)
                     {
-                        return reveivedResult;
+                        return receivedResult;
                     }
 
                     return CommunicationResult.Success;
@@ -762,12 +762,12 @@ namespace Keyence.AR.Communication
 
         #region Event handlers
 
-        private void _tcpCommandCommunication_ErrorOccurred(object sender, CommunicationErrorEventArgs e)
+        private void _usbCommandCommunication_ErrorOccurred(object sender, CommunicationErrorEventArgs e)
         {
             UpdateState(e);
         }
 
-        private void _tcpDataCommunication_ErrorOccurred(object sender, CommunicationErrorEventArgs e)
+        private void _usbDataCommunication_ErrorOccurred(object sender, CommunicationErrorEventArgs e)
         {
             UpdateState(e);
             // データ受信処理のみReportErrorを呼び出す。
