@@ -189,8 +189,8 @@ namespace Keyence.AR.Communication
         {
             RemoteIPAddress = remoteAddress;
             Port = DEFAULT_PORT;
-            // -1 is Timeout.Infinite, so no keep-alive is sent until a caller sets a cycle.
-            NoopCycle = -1;
+            // No keep-alive is sent until a caller sets a cycle.
+            NoopCycle = Timeout.Infinite;
             // The control connection is given the same CRLF terminator that SendMessage appends to
             // every command.
             _commandCommunication.AddHeaderTerminator(BYTES_HEADER, BYTES_TERMINATOR);
@@ -1651,7 +1651,7 @@ namespace Keyence.AR.Communication
             {
                 if (!_disposed)
                 {
-                    _noopTimer.Change(-1, -1);
+                    _noopTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
             }
         }

@@ -515,8 +515,8 @@ namespace Keyence.AR.Communication
                   {
                       // Only these two result codes reach timeoutAction. Other failures are
                       // reported only through HandleResult, and only when expectResponse is set.
-                      if ((int)result == 4 ||
-                          (int)result == 10060)
+                      if (result == CommunicationResult.Timeout ||
+                          result == CommunicationResult.Timeout_)
                       {
                           timeoutAction.Invoke(null);
                       }
@@ -607,8 +607,8 @@ namespace Keyence.AR.Communication
                   }
                   else
                   {
-                      if ((int)result == 4 ||
-                          (int)result == 10060)
+                      if (result == CommunicationResult.Timeout ||
+                          result == CommunicationResult.Timeout_)
                       {
                           exitAction(ExitStatus.Timeout, null, null);
                       }
@@ -620,8 +620,8 @@ namespace Keyence.AR.Communication
 
                       // A timeout was reported as Timeout above; every other failure is reported
                       // as Error, so exitAction runs once.
-                      if ((int)result != 4 &&
-                          (int)result != 10060)
+                      if (result != CommunicationResult.Timeout &&
+                          result != CommunicationResult.Timeout_)
                       {
                           exitAction(ExitStatus.Error, null, null);
                       }

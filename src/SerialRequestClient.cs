@@ -1045,7 +1045,7 @@ namespace Keyence.AR.Communication
             {
                 LogAccessor.Log.Verbose("<RS-232C> Opening command port");
                 result = _serialCommandCommunication.Open();
-                if (!result && result.ErrorCode != 1) // すでに開いている場合には成功扱い
+                if (!result && result != CommunicationResult.AlreadyOpen) // すでに開いている場合には成功扱い
                 {
                     LogAccessor.Log.Verbose("<RS-232C> Failed opening command port");
                     // Both channels are closed so a failure never leaves one of them open alone.
@@ -1058,7 +1058,7 @@ namespace Keyence.AR.Communication
             {
                 LogAccessor.Log.Verbose("<RS-232C> Opening data port");
                 result = _serialDataCommunication.Open();
-                if (!result && result.ErrorCode != 1) // すでに開いている場合には成功扱い
+                if (!result && result != CommunicationResult.AlreadyOpen) // すでに開いている場合には成功扱い
                 {
                     LogAccessor.Log.Verbose("<RS-232C> Failed opening data port");
                     InnerClose();

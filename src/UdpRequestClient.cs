@@ -44,9 +44,8 @@ namespace Keyence.AR.Communication
             LocalIPAddress = IPAddress.Any;
             RemoteIPAddress = IPAddress.Any;
             RemotePort = DEFAULT_PORT_UDP;
-            // -1 equals Timeout.Infinite, so by default BeginReceive arms a timer that never
-            // fires.
-            ReceiveTimeout = -1;
+            // By default BeginReceive arms a timer that never fires.
+            ReceiveTimeout = Timeout.Infinite;
             _udpCommunication.ErrorOccurred += new EventHandler<CommunicationErrorEventArgs>(_communication_ErrorOccurred);
 
             // No due time is given, so the timer stays idle until BeginReceive arms it.

@@ -284,9 +284,9 @@ namespace Keyence.AR.Communication
                     if (!_usbCommandCommunication.IsOpen)
                     {
                         var result = _usbCommandCommunication.Open();
-                        // A failure whose ErrorCode is 1 is not treated as fatal here. UpdateState
-                        // also keeps CanContinue true for code 1.
-                        if (!result && result.ErrorCode != 1)
+                        // AlreadyOpen is not treated as fatal here. UpdateState also keeps
+                        // CanContinue true for it.
+                        if (!result && result != CommunicationResult.AlreadyOpen)
                         {
                             // InnerClose closes both channels, so a failure on the data port also
                             // closes the command port opened just before it.
@@ -299,7 +299,7 @@ namespace Keyence.AR.Communication
                     if (!_usbDataCommunication.IsOpen)
                     {
                         var result = _usbDataCommunication.Open();
-                        if (!result && result.ErrorCode != 1)
+                        if (!result && result != CommunicationResult.AlreadyOpen)
                         {
                             InnerClose();
                             return result;
