@@ -259,7 +259,7 @@ namespace Keyence.AR.Communication
             {
                 RestartNoopTimer();// Keep alive再開
                 ReportError();
-            } ;
+            }
         }
 
         /// <summary>
@@ -329,7 +329,7 @@ namespace Keyence.AR.Communication
                     // Fast path: if a keep-alive is in flight, the connections are closed without
                     // taking _commandLock. A NOOP waiting for its reply would otherwise hold the
                     // lock until CommandTimeout.
-                    if (_sendingNoop == true)
+                    if (_sendingNoop)
                     {
                         StopNoopTimer();// Keep alive停止
                         return InnerClose(true);
@@ -438,8 +438,7 @@ namespace Keyence.AR.Communication
             // A nested type can reach the outer instance's private members. This upload follows
             // the same Passive, STOR and completion sequence as Upload, but releases the data
             // connection through CloseForFirmwareUpdate.
-            FtpRequesetClientForFirmwareUpdate innerClass = new FtpRequesetClientForFirmwareUpdate(this);
-            return innerClass.Upload(remoteName, stream);
+            return new FtpRequesetClientForFirmwareUpdate(this).Upload(remoteName, stream);
         }
 
         /// <summary>FWアップデート用FtpRequestClientクラス</summary>

@@ -360,7 +360,7 @@ namespace Keyence.AR.Communication
                 // logged and still return Success.
                 switch (result)
                 {
-                    case (SrSerialReturnType)0:
+                    case 0:
                         {
                             LogAccessor.Log.Info("<RS-232C>Closed connection");
                             break;
@@ -1064,7 +1064,7 @@ namespace Keyence.AR.Communication
                             break;
                         }
                     }
-                };
+                }
             }
         }
 
