@@ -473,11 +473,11 @@ namespace Keyence.AR.Communication
         {
             // Each call starts its own thread. It polls instead of blocking, so a timeout or a
             // closed stream is noticed.
-            ThreadStart thds = new ThreadStart(() =>
+            ThreadStart receiveThreadStart = new ThreadStart(() =>
             {
                 byte[] data = null;
                 var result = CommunicationResult.ReceiveFailed;
-                int time = Timeout;
+                int remainingTimeout = Timeout;
                 while (true)
                 {
                     lock (_usbLock)
@@ -499,13 +499,13 @@ namespace Keyence.AR.Communication
                     // Example: with Timeout 35 the loop sleeps 10, 10, 10 and 5 ms, checks once
                     // more at 0 and then times out. A Timeout of zero checks once and then times
                     // out; a negative one waits without limit, so it is never counted down.
-                    if (time == 0)
+                    if (remainingTimeout == 0)
                     {
                         result = CommunicationResult.Timeout;
                         break;
                     }
-                    Thread.Sleep(time < 0 ? TIMEOUT_CHECK_INTERVAL : Math.Min(TIMEOUT_CHECK_INTERVAL, time));
-                    time = time < 0 ? time : Math.Max(time - TIMEOUT_CHECK_INTERVAL, 0);
+                    Thread.Sleep(remainingTimeout < 0 ? TIMEOUT_CHECK_INTERVAL : Math.Min(TIMEOUT_CHECK_INTERVAL, remainingTimeout));
+                    remainingTimeout = remainingTimeout < 0 ? remainingTimeout : Math.Max(remainingTimeout - TIMEOUT_CHECK_INTERVAL, 0);
                 }
 
                 if (!result)
@@ -532,8 +532,8 @@ namespace Keyence.AR.Communication
             {
                 // New threads are foreground by default, so this loop keeps the process alive
                 // until it ends.
-                Thread th = new Thread(thds);
-                th.Start();
+                Thread thread = new Thread(receiveThreadStart);
+                thread.Start();
             }
             catch (ArgumentNullException)
             {
@@ -555,11 +555,11 @@ namespace Keyence.AR.Communication
         /// <returns>Communication Result</returns>
         public CommunicationResult ReceiveAsync(Action<ExitStatus, byte[], IPEndPoint> exitAction, Func<bool> cancelRequested, bool expectResponse)
         {
-            ThreadStart thds = new ThreadStart(() =>
+            ThreadStart receiveThreadStart = new ThreadStart(() =>
             {
                 byte[] data = null;
                 var result = CommunicationResult.ReceiveFailed;
-                int time = Timeout;
+                int remainingTimeout = Timeout;
 
                 while (true)
                 {
@@ -585,13 +585,13 @@ namespace Keyence.AR.Communication
                         }
                     }
 
-                    if (time == 0)
+                    if (remainingTimeout == 0)
                     {
                         result = CommunicationResult.Timeout;
                         break;
                     }
-                    Thread.Sleep(time < 0 ? TIMEOUT_CHECK_INTERVAL : Math.Min(TIMEOUT_CHECK_INTERVAL, time));
-                    time = time < 0 ? time : Math.Max(time - TIMEOUT_CHECK_INTERVAL, 0);
+                    Thread.Sleep(remainingTimeout < 0 ? TIMEOUT_CHECK_INTERVAL : Math.Min(TIMEOUT_CHECK_INTERVAL, remainingTimeout));
+                    remainingTimeout = remainingTimeout < 0 ? remainingTimeout : Math.Max(remainingTimeout - TIMEOUT_CHECK_INTERVAL, 0);
                 }
 
                 if (!result)
@@ -620,8 +620,8 @@ namespace Keyence.AR.Communication
 
             try
             {
-                Thread th = new Thread(thds);
-                th.Start();
+                Thread thread = new Thread(receiveThreadStart);
+                thread.Start();
             }
             catch (ArgumentNullException)
             {
