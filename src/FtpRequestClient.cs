@@ -372,8 +372,9 @@ namespace Keyence.AR.Communication
                 StopNoopTimer();// Keep alive停止
                 // Only the data connection is closed, and _commandLock is not taken. This lets
                 // another thread interrupt a running Store, Retrieve or List while the control
-                // session stays logged in.
-                return _dataCommunication.Close();
+                // session stays logged in. It is closed by force, without reading what is left,
+                // so the transfer's own read sees the cut.
+                return _dataCommunication.Close(true);
             }
             finally
             {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Keyence.AR.Communication.Tests
@@ -237,6 +238,17 @@ namespace Keyence.AR.Communication.Tests
                 // A cut download fails even when the server had sent the whole file and says 226.
                 Assert.Equal((int)ApplicationError.FtpRetrieveInvalidCommunicationStream, client.Download("large.bin", target).ErrorCode);
                 Assert.True(target.Length < 4 << 20);
+
+                // Cancel from another thread while the download goes on: the cut is never Success.
+                File.WriteAllBytes(Path.Combine(_server.Root, "huge.bin"), Bytes(32 << 20));
+                for (int i = 0; i < 5; i++)
+                {
+                    MemoryStream cut = new MemoryStream();
+                    Thread canceller = new Thread(() => { Helpers.WaitUntil(() => cut.Length > 0); client.Cancel(); });
+                    canceller.Start();
+                    Assert.Equal((int)ApplicationError.FtpRetrieveInvalidCommunicationStream, client.Download("huge.bin", cut).ErrorCode);
+                    canceller.Join();
+                }
                 MemoryStream again = new MemoryStream();
                 Assert.Equal(CommunicationResult.Success, client.Download("large.bin", again));
                 Assert.Equal(Bytes(4 << 20), again.ToArray());
